@@ -668,6 +668,13 @@ public class KonicaWcdClient
 #endregion
 
 #region Étèl: INFRASTRUCTURE\SetupModels.cs
+public enum DiagSeverity
+{
+    Ok,
+    Warning,
+    Error
+}
+
 public class DiagnosticItem
 {
     public DiagSeverity Severity { get; set; }
