@@ -80,6 +80,7 @@ namespace KonicaScanPro
         private DateTime _lastNotifyTime = DateTime.MinValue;
         private string _lastNotifyFile = "";
         private string _lastKnownIp = "";
+        private bool _applyingConfig;
 
         public MainForm(bool startMinimized)
         {
@@ -527,6 +528,7 @@ namespace KonicaScanPro
         // Apply states
         private void ApplyConfigToUi()
         {
+            _applyingConfig = true;
             _txtCopierIp.Text = _config.CopierIp;
             _txtScanFolder.Text = _config.ScanFolder;
             _txtShareName.Text = _config.ShareName;
@@ -553,6 +555,7 @@ namespace KonicaScanPro
             // Called directly because assigning Checked its current value raises no
             // CheckedChanged, which would leave the account fields as built.
             OnAuthModeChanged(null, EventArgs.Empty);
+            _applyingConfig = false;
         }
 
         private void OnAuthModeChanged(object sender, EventArgs e)
@@ -1212,8 +1215,9 @@ namespace KonicaScanPro
 
         private void SaveWatcherOptions()
         {
-            // Runs on every change of any option box, including while ApplyConfigToUi assigns
-            // them. Each run saves the whole config and rewrites the auto-start setting.
+            // Runs on every change of any option box, except while ApplyConfigToUi assigns them.
+            // Each run saves the whole config and rewrites the auto-start setting.
+            if (_applyingConfig) return;
             _config.NotifyOnNewScan = _chkNotify.Checked;
             _config.PlaySoundOnNewScan = _chkSound.Checked;
             _config.AutoOpenNewScan = _chkAutoOpen.Checked;
