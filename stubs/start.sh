@@ -13,6 +13,8 @@ copier="$here/CopierStandIn/bin/Debug/net48/CopierStandIn.exe"
 [ -f "$exe" ] && [ -f "$copier" ] || dotnet build "$root/KonicaScanPro.sln"
 
 export PATH="$here/windows:$PATH"
+# Mono's thread pool starts with one thread per core; LAN discovery's 40 parallel probes need more.
+export MONO_THREADS_PER_CPU=50
 export WINDOWS_STANDIN_STATE="$state/windows"
 # Mono takes XDG_CONFIG_HOME as ApplicationData, where AppConfig.ConfigPath lies.
 export XDG_CONFIG_HOME="$state/config"
