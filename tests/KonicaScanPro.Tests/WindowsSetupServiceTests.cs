@@ -109,6 +109,18 @@ namespace KonicaScanPro.Tests
         }
 
         [Fact]
+        public void Config_WithoutASavedFile_GetsADefaultScanFolderAndNames()
+        {
+            using (new TestEnv())
+            {
+                AppConfig cfg = AppConfig.Load();
+                Assert.Equal("Scan", Path.GetFileName(cfg.ScanFolder));
+                Assert.StartsWith("SCAN-", cfg.EntryName);
+                Assert.Equal(Environment.UserName, cfg.SmbUserName);
+            }
+        }
+
+        [Fact]
         public void AutoStart_AddsTheMinimizedEntry_AndRemovesIt()
         {
             WindowsSetupService.SetAutoStart(true, "/opt/app/KonicaScanPro.exe");
