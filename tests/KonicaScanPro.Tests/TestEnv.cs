@@ -63,11 +63,15 @@ namespace KonicaScanPro.Tests
         /// <summary>
         /// Under Mono a socket's connect completes on a thread-pool thread, and the pool grows by
         /// a few threads at a time: discovery's 40 parallel probes then time out until it has
-        /// grown, as it has once the program has been scanning for a while. This grows it first.
+        /// grown and their code is compiled, as it is once the program has scanned before. This
+        /// grows the pool and runs one port check first.
         /// </summary>
         public static void WarmThreadPool()
         {
-            Task.WaitAll(Enumerable.Range(0, 100).Select(_ => Task.Run(() => Thread.Sleep(1000))).ToArray());
+            // 80 work items that wait for one another make the pool hold 80 threads at once.
+            var started = new CountdownEvent(80);
+            Task.WaitAll(Enumerable.Range(0, 80).Select(_ => Task.Run(() => { started.Signal(); started.Wait(30000); })).ToArray());
+            KonicaWcdClient.TestPort("127.0.0.1", 80, 2000);
         }
 
         /// <summary>A state file of the Windows stand-ins, "" when absent.</summary>
