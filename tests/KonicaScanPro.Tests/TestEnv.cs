@@ -41,12 +41,13 @@ namespace KonicaScanPro.Tests
         }
 
         /// <summary>
-        /// Starts the copier stand-in on port 80 of a loopback address with the seed book. It runs
-        /// in its own process: Mono aborts at exit now and then when an HttpListener in the same
-        /// process saw discovery's abandoned connects.
+        /// Starts the copier stand-in on 127.0.0.1 port 80 with the seed book. It runs in its own
+        /// process: Mono aborts at exit now and then when an HttpListener in the same process saw
+        /// discovery's abandoned connects.
         /// </summary>
-        public string StartCopier(string ip = "127.0.0.1")
+        public string StartCopier()
         {
+            const string ip = "127.0.0.1";
             File.WriteAllText(BookPath, SeedBook);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CopierStandIn.exe");
             _copier = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + BookPath + "\" " + ip + " 80 \"bizhub C300i\"") { UseShellExecute = false });
