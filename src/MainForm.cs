@@ -566,7 +566,9 @@ namespace KonicaScanPro
             {
                 _txtSmbUser.Text = "scan";
                 _txtSmbUser.ReadOnly = false;
-                if (string.IsNullOrEmpty(_txtSmbPass.Text)) _txtSmbPass.Text = "123456";
+                // An empty box gets a random password; setup writes the same one to the account
+                // and to the copier entry.
+                if (string.IsNullOrEmpty(_txtSmbPass.Text)) _txtSmbPass.Text = "Sc" + Guid.NewGuid().ToString("N").Substring(0, 16);
                 _chkKeepOldPass.Checked = false;
                 // Keeping the old copier password is not offered for the dedicated account, so a
                 // password is always sent for it.

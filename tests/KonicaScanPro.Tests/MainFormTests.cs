@@ -153,7 +153,8 @@ namespace KonicaScanPro.Tests
 
             Get<RadioButton>("_radDedicatedUser").Checked = true;
             Assert.Equal("scan", Get<TextBox>("_txtSmbUser").Text);
-            Assert.Equal("123456", Get<TextBox>("_txtSmbPass").Text);
+            string pass = Get<TextBox>("_txtSmbPass").Text;
+            Assert.True(pass.Length >= 12 && pass != "123456");
             Assert.False(Get<CheckBox>("_chkKeepOldPass").Enabled);
         }
 
