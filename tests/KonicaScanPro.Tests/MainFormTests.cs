@@ -116,17 +116,17 @@ namespace KonicaScanPro.Tests
         [Fact]
         public void Options_AreKeptAtStart_AndAClickSavesThatBox()
         {
-            Open("<NotifyOnNewScan>false</NotifyOnNewScan>", show: false);
-            string saved = File.ReadAllText(ConfigPath);
-            Assert.False(Get<CheckBox>("_chkNotify").Checked);
-            Assert.True(Get<CheckBox>("_chkSound").Checked && Get<CheckBox>("_chkAutoSync").Checked && Get<CheckBox>("_chkMinToTray").Checked);
-            Assert.Equal(saved, File.ReadAllText(ConfigPath));
+            WindowsSetupService.SetAutoStart(true, Application.ExecutablePath);
+            Open("<PlaySoundOnNewScan>false</PlaySoundOnNewScan>", show: false);
+            Assert.DoesNotContain("<NotifyOnNewScan>", File.ReadAllText(ConfigPath));
+            Assert.False(Get<CheckBox>("_chkSound").Checked);
+            Assert.True(Get<CheckBox>("_chkNotify").Checked && Get<CheckBox>("_chkAutoStart").Checked && Get<CheckBox>("_chkAutoSync").Checked && Get<CheckBox>("_chkMinToTray").Checked);
+            Assert.True(WindowsSetupService.IsAutoStartEnabled());
 
-            Get<CheckBox>("_chkAutoOpen").Checked = true;
+            Get<CheckBox>("_chkAutoStart").Checked = false;
             AppConfig cfg = AppConfig.Load();
-            Assert.True(cfg.AutoOpenNewScan);
-            Assert.False(cfg.NotifyOnNewScan);
-            Assert.True(cfg.PlaySoundOnNewScan && cfg.AutoSyncOnNetworkChange && cfg.MinimizeToTrayOnClose);
+            Assert.False(WindowsSetupService.IsAutoStartEnabled() || cfg.AutoStartWithWindows || cfg.PlaySoundOnNewScan);
+            Assert.True(cfg.NotifyOnNewScan && cfg.AutoSyncOnNetworkChange && cfg.MinimizeToTrayOnClose);
         }
 
         [Fact]
