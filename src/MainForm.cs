@@ -538,8 +538,6 @@ namespace KonicaScanPro
             _radDedicatedUser.Checked = _config.UseDedicatedScanUser;
             _radCurrentUser.Checked = !_config.UseDedicatedScanUser;
             _chkHideLogin.Checked = _config.HideDedicatedUserOnLogin;
-            // Dedicated mode always shows the "scan" account.
-            _txtSmbUser.Text = _config.UseDedicatedScanUser ? "scan" : _config.SmbUserName;
 
             string lanIp = WindowsSetupService.DetectBestLanIp(_config.CopierIp);
             _lblPcSummary.Text = string.Format("Máy: {0}  |  IP LAN: {1}", Environment.MachineName, string.IsNullOrEmpty(lanIp) ? "(chưa có)" : lanIp);
@@ -555,6 +553,9 @@ namespace KonicaScanPro
             // Called directly because assigning Checked its current value raises no
             // CheckedChanged, which would leave the account fields as built.
             OnAuthModeChanged(null, EventArgs.Empty);
+            // Set after it, as it puts the Windows user name in the box. Dedicated mode always
+            // shows the "scan" account.
+            _txtSmbUser.Text = _config.UseDedicatedScanUser ? "scan" : _config.SmbUserName;
             _applyingConfig = false;
         }
 
@@ -1245,9 +1246,9 @@ namespace KonicaScanPro
                 // Repeated events for the same change stop here once _lastKnownIp holds the new
                 // address. An empty result keeps the old value, so the next change is still
                 // compared against it.
-                if (string.IsNullOrEmpty(newIp) || newIp == _lastKnownIp) return;
+                // The exchange checks and sets it in one step, so only one of the tasks goes on.
+                if (string.IsNullOrEmpty(newIp) || System.Threading.Interlocked.Exchange(ref _lastKnownIp, newIp) == newIp) return;
 
-                _lastKnownIp = newIp;
                 BeginInvoke(new Action(() =>
                 {
                     _lblPcSummary.Text = string.Format("Máy: {0}  |  IP LAN: {1}", Environment.MachineName, newIp);
@@ -1278,7 +1279,14 @@ namespace KonicaScanPro
                             }));
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        BeginInvoke(new Action(() =>
+                        {
+                            AppendLog("Lỗi tự đồng bộ IP mới (" + newIp + ") lên máy photo: " + ex.Message);
+                            _trayIcon?.ShowBalloonTip(4000, "Konica Scan Pro", "Chưa cập nhật được IP mới (" + newIp + ") lên máy photo!", ToolTipIcon.Warning);
+                        }));
+                    }
                 }
             });
         }
