@@ -16,7 +16,6 @@ using System.Net.Cache;
 
 namespace KonicaScanPro
 {
-#region Étèl: MODELS\AppConfig.cs
 public class AppConfig
 {
     public string CopierIp { get; set; } = "192.168.1.251";
@@ -104,9 +103,7 @@ public class AppConfig
         if (string.IsNullOrWhiteSpace(SmbUserName)) { SmbUserName = Environment.UserName; }
     }
 }
-#endregion
 
-#region Étèl: MODELS\CopierModels.cs
 public class AddressBookEntry
 {
     public int AbbrNo { get; set; }
@@ -137,9 +134,7 @@ public class CopierInfo
     public string Ip { get; set; } = "";
     public string ProductName { get; set; } = "Konica Minolta";
 }
-#endregion
 
-#region Étèl: SERVICES\KonicaWebClient.cs
 public class KonicaWcdClient
 {
     private readonly string _copierIp;
@@ -665,9 +660,7 @@ public class KonicaWcdClient
         return 0;
     }
 }
-#endregion
 
-#region Étèl: INFRASTRUCTURE\SetupModels.cs
 public enum DiagSeverity
 {
     Ok,
@@ -707,6 +700,4 @@ public class OperationResult
     public List<string> Logs { get; set; } = new List<string>();
     public int RegisteredAbbrNo { get; set; } = 0;
 }
-#endregion
-
 }
