@@ -240,10 +240,9 @@ public class KonicaWcdClient
         var info = new CopierInfo { Ip = _copierIp, Reachable = false };
         try
         {
-            string cookie = "";
             // An empty usr gives "usr=;" in the cookie. A reply counts as a copier only if it
             // contains <MFP>.
-            string xml = SendGet("top.xml", out cookie, ""); 
+            string xml = SendGet("top.xml", out _, "");
             if (!string.IsNullOrEmpty(xml) && xml.Contains("<MFP>"))
             {
                 info.Reachable = true;
@@ -332,9 +331,8 @@ public class KonicaWcdClient
     {
         token = "";
         EnsureSession();
-        string dummyCookie = "";
 
-        string xml = SendGet("abbr.xml", out dummyCookie, "C_ABR");
+        string xml = SendGet("abbr.xml", out _, "C_ABR");
         if (string.IsNullOrEmpty(xml) || !xml.Contains("<MFP>"))
         {
             throw new Exception("Máy photo không trả về danh bạ (abbr.xml). Kiểm tra xem Public User có được bật không.");
@@ -379,11 +377,10 @@ public class KonicaWcdClient
     public AddressBookEntry GetEntryDetail(int abbrNo, out string token)
     {
         EnsureSession();
-        string dummyCookie = "";
         // This POST opens the entry for editing on the device. The abbr_edit.xml read next
         // describes that entry and carries the token needed to save it, so the order must stay.
         SendPost("scan.cgi", "func=PSL_C_ABR_EDI&H_NUM=" + abbrNo + "&H_AKI=Public&H_FAV=", "C_ABR");
-        string xml = SendGet("abbr_edit.xml", out dummyCookie, "C_ABR");
+        string xml = SendGet("abbr_edit.xml", out _, "C_ABR");
         var doc = XDocument.Parse(xml);
         token = (string)doc.Root?.Element("Token") ?? "";
 
@@ -441,11 +438,10 @@ public class KonicaWcdClient
         {
             EnsureSession();
             if (log != null) { log("Đang mở biểu mẫu đăng ký địa chỉ SMB mới trên máy photo..."); }
-            string dummyCookie = "";
             // Opens a blank SMB form first, so that the abbr_edit.xml read next supplies the token
             // for the save.
             SendPost("scan.cgi", "func=PSL_C_ABR_NEW&H_SMO=Smb&H_AKI=Public&H_FAV=", "C_ABR");
-            string xmlEdit = SendGet("abbr_edit.xml", out dummyCookie, "C_ABR");
+            string xmlEdit = SendGet("abbr_edit.xml", out _, "C_ABR");
             token = (string)XDocument.Parse(xmlEdit).Root?.Element("Token") ?? "";
             // A new entry has no stored password, so P_PAS is always sent for it.
             changePassword = true; // new entries need password
@@ -525,7 +521,7 @@ public class KonicaWcdClient
         HandleWaitAndResult(xml, log);
 
         // Verify directly from device
-        var list = GetAddressBook(out var newToken);
+        var list = GetAddressBook(out _);
         AddressBookEntry verify = null;
         if (!isNew)
         {
@@ -607,8 +603,7 @@ public class KonicaWcdClient
 
                     for (int c = 0; c < 20; c++)
                     {
-                        string dC = "";
-                        string res = SendGet(done, out dC, "C_ABR");
+                        string res = SendGet(done, out _, "C_ABR");
                         if (!res.Contains("<MFP>")) { break; }
 
                         XDocument resDoc = XDocument.Parse(res);

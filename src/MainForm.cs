@@ -584,8 +584,7 @@ namespace KonicaScanPro
                 _chkKeepOldPass.Enabled = true;
                 // In current-user mode, keep-old is pre-ticked only when an existing copier entry
                 // is selected, since a new entry has no stored password.
-                bool existsSmb = (GetSelectedExistingEntry() != null);
-                _chkKeepOldPass.Checked = existsSmb;
+                _chkKeepOldPass.Checked = GetSelectedExistingEntry() != null;
                 _txtSmbPass.Enabled = !_chkKeepOldPass.Checked;
                 _chkHideLogin.Enabled = false;
             }
@@ -725,10 +724,9 @@ namespace KonicaScanPro
                 _lblCopierModel.Text = info.ProductName + " — Trực tuyến";
                 _lblCopierModel.ForeColor = AccentGreen;
 
-                string tokOut = "";
                 // _addressBook is replaced before the combo is rebuilt, and the items are added in
                 // the same order. Combo index i+1 therefore matches _addressBook[i].
-                _addressBook = await Task.Run(() => client.GetAddressBook(out tokOut));
+                _addressBook = await Task.Run(() => client.GetAddressBook(out _));
 
                 _cmbTargetEntry.Items.Clear();
                 _cmbTargetEntry.Items.Add("➕ Tạo địa chỉ SMB mới trên máy photo");
@@ -1261,12 +1259,11 @@ namespace KonicaScanPro
                     try
                     {
                         var client = new KonicaWcdClient(_config.CopierIp, 8000);
-                        string tok;
                         // The entry is read back so that its current name, folder, user and
                         // favourite flag are written unchanged and only the host moves to the new
                         // IP. It passes an empty password and false in the position where setup
                         // passes ChangePasswordOnCopier.
-                        var entry = client.GetEntryDetail(_config.EntryNumber, out tok);
+                        var entry = client.GetEntryDetail(_config.EntryNumber, out _);
                         if (entry != null)
                         {
                             client.UpsertSmbEntry(_config.EntryNumber, entry.Name, newIp, entry.Folder,
