@@ -587,45 +587,45 @@ public class KonicaWcdClient
                 string wait = SendPost("waitmsg", "TaskNo=" + Uri.EscapeDataString(taskNo), "C_ABR");
                 if (!wait.Contains("<MFP>")) { break; }
                 XDocument waitDoc = XDocument.Parse(wait);
-                string wr = (string)waitDoc.Root?.Element("RedirectUrl") ?? "";
+                string waitRedirect = (string)waitDoc.Root?.Element("RedirectUrl") ?? "";
 
                 // Once the task leaves waitmsg, waitend is posted and its RedirectUrl is followed.
                 // A "progress" reply is re-read up to 20 times, 300 ms apart.
-                if (wr != "waitmsg")
+                if (waitRedirect != "waitmsg")
                 {
                     Thread.Sleep(100);
                     string endStr = SendPost("scan.cgi", "waitend=true&TaskNo=" + Uri.EscapeDataString(taskNo), "C_ABR");
                     if (!endStr.Contains("<MFP>")) { break; }
 
                     XDocument endDoc = XDocument.Parse(endStr);
-                    string done = (string)endDoc.Root?.Element("RedirectUrl") ?? "";
-                    if (string.IsNullOrEmpty(done)) { break; }
+                    string resultUrl = (string)endDoc.Root?.Element("RedirectUrl") ?? "";
+                    if (string.IsNullOrEmpty(resultUrl)) { break; }
 
                     for (int c = 0; c < 20; c++)
                     {
-                        string res = SendGet(done, out _, "C_ABR");
+                        string res = SendGet(resultUrl, out _, "C_ABR");
                         if (!res.Contains("<MFP>")) { break; }
 
                         XDocument resDoc = XDocument.Parse(res);
-                        string fu = (string)resDoc.Root?.Element("RedirectUrl") ?? "";
-                        if (fu == "progress")
+                        string resultRedirect = (string)resDoc.Root?.Element("RedirectUrl") ?? "";
+                        if (resultRedirect == "progress")
                         {
                             Thread.Sleep(300);
-                            done = "progress";
+                            resultUrl = "progress";
                             continue;
                         }
 
                         // A missing Code attribute leaves a leading space; entries that are only
                         // whitespace are dropped.
-                        List<string> outs = resDoc.Descendants("Item")
+                        List<string> itemTexts = resDoc.Descendants("Item")
                             .Select(x => x.Attribute("Code")?.Value + " " + x.Value).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
 
-                        bool hasError = outs.Any(s => s.IndexOf("Err", StringComparison.OrdinalIgnoreCase) >= 0);
+                        bool hasError = itemTexts.Any(s => s.IndexOf("Err", StringComparison.OrdinalIgnoreCase) >= 0);
                         // The save fails here only when Function is "err" and some item mentions
                         // "Err"; anything else counts as done.
                         if ((string)resDoc.Root?.Element("Function") == "err" && hasError)
                         {
-                            throw new Exception("Máy photo báo lỗi: " + string.Join("; ", outs));
+                            throw new Exception("Máy photo báo lỗi: " + string.Join("; ", itemTexts));
                         }
 
                         if (log != null) { log("Máy photo đã xử lý lưu xong."); }
