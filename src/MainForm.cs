@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Serialization;
